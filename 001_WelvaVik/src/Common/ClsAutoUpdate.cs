@@ -844,7 +844,7 @@ namespace Common
             {
             }
         }
-        static string[] GetKeyValuePairs(string data)
+        public static string[] GetKeyValuePairs(string data)
         {
             string[] sep = new string[] { "||" };
             if (data.StartsWith("Command"))

@@ -910,7 +910,7 @@ namespace Common
         }
 
 
-        static string[] GetKeyValuePairs(string data)
+        public static string[] GetKeyValuePairs(string data)
         {
             string[] seperator = {
                                     "||"

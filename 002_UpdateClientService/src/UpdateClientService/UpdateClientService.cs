@@ -24,7 +24,7 @@ namespace UpdateClientService
             int BuddyAppPort = 0;
 
 
-            Microsoft.Win32.RegistryKey rKey = Common.RegistryUtilities.GetKeyLocalMachine32_New("SOFTWARE\\MELDAREX\\Auto Update Service", false);
+            Microsoft.Win32.RegistryKey rKey = Common.RegistryUtilities.GetKeyLocalMachine32("SOFTWARE\\MELDAREX\\Auto Update Service", false);
            string ServiceUpdaterPort = Common.RegistryUtilities.RegistryReadString(rKey, "ServiceUpdaterPort");
 
             //Broadcast that we Installed Successfully -----------

@@ -15,6 +15,7 @@ namespace UpdateClientService
         public UdpClient clientListener = null;
         bool listening = true;
         int servicePort = 0;
+        Timer eventTimer1, eventTimer2;
         public enum UpdateStatus
         {
             success,
@@ -24,8 +25,8 @@ namespace UpdateClientService
         };
         public clsServiceWorker()
         {
-            Timer eventTimer1 = new Timer(new TimerCallback(StartUDPListener), null, 5000, -1);
-            Timer eventTimer2 = new Timer(new TimerCallback(StartTCPListener), null, 10 * 1000, -1);
+            eventTimer1 = new Timer(new TimerCallback(StartUDPListener), null, 5000, -1);
+            eventTimer2 = new Timer(new TimerCallback(StartTCPListener), null, 10 * 1000, -1);
 
         }
 
