@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 
 namespace WelvaVik
@@ -72,7 +72,7 @@ namespace WelvaVik
 
         public void CADInstallComplete(string stringData)
         {
-            string[] kvs = Common.ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = Common.ClsAutoUpdate.GetKeyValuePairs(stringData);
             bool Success = true;
             foreach (string kv in kvs)
             {

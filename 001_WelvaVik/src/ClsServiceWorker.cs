@@ -12,7 +12,7 @@ using WelvaVik;
 using Common;
 using System.Windows.Controls.Primitives;
 using WelvaVik.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace WelvaVik
 {
@@ -138,7 +138,7 @@ namespace WelvaVik
 
         public void ShowUpdatePopup(string stringData)
         {
-            string[] kvs = ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = ClsAutoUpdate.GetKeyValuePairs(stringData);
             string ClientTag = "";
             string Message = "";
             foreach (string kv in kvs)
@@ -183,7 +183,7 @@ namespace WelvaVik
 
         public void ShowUpdatePopupPreLaunch(string stringData)
         {
-            string[] kvs = ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = ClsAutoUpdate.GetKeyValuePairs(stringData);
             string ClientTag = "";
 
             foreach (string kv in kvs)
@@ -229,7 +229,7 @@ namespace WelvaVik
         }
         public void UpdateComplete(string stringData)
         {
-            string[] kvs = ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = ClsAutoUpdate.GetKeyValuePairs(stringData);
 
             UpdateStatus US = UpdateStatus.failed;
             string UpdateToVersion = "";
@@ -330,7 +330,7 @@ namespace WelvaVik
         }
         public void UpdatingFiles(string stringData)
         {
-            string[] kvs = ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = ClsAutoUpdate.GetKeyValuePairs(stringData);
             string ClientTag = "";
 
             foreach (string kv in kvs)
@@ -361,7 +361,7 @@ namespace WelvaVik
 
         public void ShowVersionHistory(string stringData)
         {
-            string[] kvs = ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = ClsAutoUpdate.GetKeyValuePairs(stringData);
 
             string filePath = "";
             string ClientTag = "";
@@ -457,7 +457,7 @@ namespace WelvaVik
 
         public void ShowMessagePopup(string stringData)
         {
-            string[] kvs = ClsProcessAppUpdate.GetKeyValuePairs(stringData);
+            string[] kvs = ClsAutoUpdate.GetKeyValuePairs(stringData);
             string ClientTag = "";
             string Message = "";
             foreach (string kv in kvs)

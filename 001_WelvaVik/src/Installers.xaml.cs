@@ -1,5 +1,5 @@
 using Common;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using WelvaVik.Controls;
@@ -171,7 +171,7 @@ namespace WelvaVik
 
             HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            client.BaseAddress = new Uri("https://update-server.example");
+            client.BaseAddress = new Uri(ClsAutoUpdate.URL);
             if (client != null)
             {
                 string clientTag = ActiveApp.TagName;

@@ -121,7 +121,7 @@ namespace WelvaVik.Controls
                                                              "||RootRegKey=" + AUI.ClientRegKeyRootName      + 
                                                              "||BuddyAppPort=" + buddyAppPort  +
                               ")";
-            ClsProcessAppUpdate.SendCommand(command, new IPEndPoint(IPAddress.Loopback, servicePort));
+            ClsAutoUpdate.SendCommand(command, new IPEndPoint(IPAddress.Loopback, servicePort));
         }
 
         private void TB_Log_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

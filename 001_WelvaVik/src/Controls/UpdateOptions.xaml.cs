@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.ComponentModel;
 using Common;
 using Microsoft.Win32;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace WelvaVik.Controls
 {
@@ -41,7 +41,7 @@ namespace WelvaVik.Controls
         }
 
         /// <summary>
-        /// This maps only two tags, and any other tag is shown as it stands.
+        /// Known tags map to display names, as in Update.Title, and any other tag is shown as it stands.
         /// </summary>
         public string Title
         {
@@ -51,6 +51,8 @@ namespace WelvaVik.Controls
                     return "BRADENO Custom Tools (AutoCAD)";
                 else if (ClientTag == "DRALEFEN")
                     return "DRALEFEN Custom Tools (Revit)";
+                else if (ClientTag == "MELNELIA")
+                    return "QUABEDEX RV";
                 else
                     return ClientTag;
             }
@@ -96,10 +98,10 @@ namespace WelvaVik.Controls
 
                 var currentProcess = Process.GetCurrentProcess();
                 // Finds the same CAD program running in another Windows session. Those processes
-                // are not killed here, so the update stops. The name match is ordinal and
-                // case-sensitive.
+                // are not killed here, so the update stops. The name match ignores case, as
+                // GetProcessesByName does.
                 var concurrentProcesses = Process.GetProcesses()
-                    .Where(process => process.Id != currentProcess.Id && process.ProcessName.Equals(processName, StringComparison.Ordinal) && !(process.SessionId == currentProcess.SessionId)).ToList();
+                    .Where(process => process.Id != currentProcess.Id && process.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase) && !(process.SessionId == currentProcess.SessionId)).ToList();
                 if (concurrentProcesses.Count>0)
                 {
                     MessageBox.Show("Revit is running in other sessions other your own (this could be a Citrix environment?).  The update process cannot proceed.",
@@ -111,8 +113,6 @@ namespace WelvaVik.Controls
                 }
                 else
                 {
-                    // When no CAD process is running in this session, no update command is sent
-                    // from here.
                     if (pl.Count() > 0) //<-ACAD or Revit is running. Kill them so that we could proceed with the update
                     {
                         foreach (Process p in pl)
@@ -121,6 +121,7 @@ namespace WelvaVik.Controls
                             // in it is lost.
                             p.Kill();
                         }
+                    }
 
                         Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         // Bound to a system-chosen loopback port, and nothing is read back on it.
@@ -132,7 +133,7 @@ namespace WelvaVik.Controls
 
                         // Same Command=...:Data=(key=value||...) form as the version history
                         // request.
-                        string command = "Command=" + ClsCommonAutoUpdate.commandName.ExecuteUpdates + ":Data=(Client=" + App.clientName +                //<-command name
+                        string command = "Command=" + ClsAutoUpdate.CommandTypes.ExecuteUpdates + ":Data=(Client=" + App.clientName +                //<-command name
                                                                                                          "||DelayUpdate=true" +                     //<-must be true.  This is be delayed updates!
                                                                                                          "||ShowBalloon=true" +                     //<-false (user initialted update) or true (auto update), this will tell
                                                                                                                                                     //whether to show balloon text (at the end) or not.  True implies he/she has 
@@ -148,7 +149,6 @@ namespace WelvaVik.Controls
                         client.SendTo(buffer, new IPEndPoint(IPAddress.Loopback, servicePort));
                         client.Close();
                         client.Dispose();
-                    }
                 }
             }
             else if (RB_OnClose.IsChecked == true)
