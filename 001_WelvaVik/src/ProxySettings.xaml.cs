@@ -93,6 +93,7 @@ namespace WelvaVik
         public ProxySettings()
         {
             InitializeComponent();
+            TB_ProxyPassword.Password = App.ProxyPassword;
         }
 
         private void Btn_SaveSettings_Click(object sender, RoutedEventArgs e)
