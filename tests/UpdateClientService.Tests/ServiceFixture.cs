@@ -46,9 +46,10 @@ namespace UpdateClientService.Tests
             Stopwatch sinceStart = Stopwatch.StartNew();
             using (UdpClient buddy = new UdpClient(new IPEndPoint(IPAddress.Loopback, 30509)))
             {
+                buddy.Client.ReceiveTimeout = 5000;
                 Service = new UpdateClientService();
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                Announcement = Encoding.ASCII.GetString(buddy.Receive(ref from));
+                try { Announcement = Encoding.ASCII.GetString(buddy.Receive(ref from)); } catch (SocketException) { } //None came: the start test fails.
             }
             while (!TcpAnswered && sinceStart.Elapsed.TotalSeconds < 12)
             {

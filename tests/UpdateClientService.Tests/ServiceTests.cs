@@ -191,7 +191,8 @@ namespace UpdateClientService.Tests
 
             typeof(UpdateClientService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(second, null);
             ClsAutoUpdate.udpSender = null; //OnStop closed the process's sender, as it does when the service ends.
-            using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port))) { } //Throws while the listener still holds the port.
+            using (UdpClient probe = new UdpClient { ExclusiveAddressUse = true })
+                probe.Client.Bind(new IPEndPoint(IPAddress.Loopback, port)); //Throws while the listener still holds the port.
         }
     }
 }
