@@ -1,8 +1,11 @@
 using Common;
 using H.NotifyIcon;
 using Microsoft.Win32;
+using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -38,7 +41,8 @@ namespace WelvaVik
             ProxyAddress = RegistryUtilities.RegistryReadString(proxyReg, "ProxyAddress");
             int.TryParse(RegistryUtilities.RegistryReadString(proxyReg, "ProxyPort"), out ProxyPort);
             ProxyUsername = RegistryUtilities.RegistryReadString(proxyReg, "ProxyUsername");
-            ProxyPassword = RegistryUtilities.RegistryReadString(proxyReg, "ProxyPassword");
+            try { ProxyPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(RegistryUtilities.RegistryReadString(proxyReg, "ProxyPassword")), null, DataProtectionScope.CurrentUser)); }
+            catch (Exception) { } //None saved, or saved by another Windows user: left empty.
 
             ContextMenu menu = new ContextMenu();
             menu.Items.Add(NewMenuItem("Installers", () =>

@@ -379,7 +379,9 @@ namespace WelvaVik
                         break;
                 }
             }
-            if (filePath != "")
+            //Only a version history page that the service wrote under the common application data folder is opened.
+            string historyFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\";
+            if (filePath.StartsWith(historyFolder, StringComparison.OrdinalIgnoreCase) && !filePath.Contains("..") && filePath.EndsWith(@"\VersionHistory.htm", StringComparison.OrdinalIgnoreCase))
             {
                 System.Diagnostics.Process.Start(filePath);
             }

@@ -159,6 +159,7 @@ namespace WelvaVik
             }
             catch (Exception)
             {
+                CanConnectToService = false;
                 Client.Close();
             }
 
@@ -179,7 +180,7 @@ namespace WelvaVik
                 {
                     string urlParameters = clientTag + "/0";
 
-                    using (HttpResponseMessage response = client.GetAsync(urlParameters, HttpCompletionOption.ResponseHeadersRead).Result)
+                    using (HttpResponseMessage response = await client.GetAsync(urlParameters, HttpCompletionOption.ResponseHeadersRead))
                     {
                         if (response.IsSuccessStatusCode)
                         {
@@ -246,8 +247,9 @@ namespace WelvaVik
                     client.Dispose();
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    PB_Text.Text = "Error: " + ex.Message;
                     client.Dispose();
                 }
             }

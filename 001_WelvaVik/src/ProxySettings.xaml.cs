@@ -6,6 +6,8 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -115,6 +117,8 @@ namespace WelvaVik
                 }
                 this.TB_Done.Visibility = Visibility.Visible;
             }
+            proxyReg.Dispose();
+            meldarexKey.Dispose();
         }
 
 
@@ -124,7 +128,8 @@ namespace WelvaVik
             RegistryUtilities.SetRegistryValue(reg, "ProxyAddress", App.ProxyAddress);
             RegistryUtilities.SetRegistryValue(reg, "ProxyPort", App.ProxyPort);
             RegistryUtilities.SetRegistryValue(reg, "ProxyUsername", App.ProxyUsername);
-            RegistryUtilities.SetRegistryValue(reg, "ProxyPassword", App.ProxyPassword);
+            //Encrypted for the Windows user who saves it, so that other users and programs can't read it from the machine-wide key.
+            RegistryUtilities.SetRegistryValue(reg, "ProxyPassword", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(App.ProxyPassword), null, DataProtectionScope.CurrentUser)));
         }
 
         private bool ValidateProxySettings()

@@ -87,7 +87,9 @@ namespace UpdateServer
             string json = answer != null ? JsonConvert.SerializeXmlNode(answer) : JsonConvert.SerializeObject(new { FailedURI = context.Request.Url.AbsolutePath });
             byte[] body = Encoding.UTF8.GetBytes(json);
             context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = body.Length;
+            context.Response.SendChunked = body.Length > 65536; //A larger answer is streamed in chunks, with no length, as a server does once its output buffer fills.
+            if (!context.Response.SendChunked)
+                context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }
@@ -157,13 +159,18 @@ namespace UpdateServer
             return doc;
         }
 
+        /// <summary>
+        /// The tag's VersionControl; an empty answer for a tag that has none.
+        /// </summary>
         XmlDocument VersionHistory(string tag)
         {
-            XmlNode history = Application(tag)?.SelectSingleNode("VersionControl");
-            if (history == null)
+            XmlElement application = Application(tag);
+            if (application == null)
                 return null;
             XmlDocument doc = new XmlDocument();
-            doc.AppendChild(doc.ImportNode(history, true));
+            XmlNode history = application.SelectSingleNode("VersionControl");
+            if (history != null)
+                doc.AppendChild(doc.ImportNode(history, true));
             return doc;
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Common;
 using Microsoft.Win32;
@@ -86,7 +87,7 @@ namespace UpdateClientService.Tests
         }
 
         [Fact]
-        public void ExecuteUpdates_saves_the_full_installer_dropping_only_the_first_of_several()
+        public void ExecuteUpdates_saves_the_full_installer_keeping_only_the_last_of_several()
         {
             Serve("UCST_FULL", Support + "<File Id='3' LocalDirectoryId='1' ServerSource='Full1.cab' RequiresFullInstall='true' />" +
                                          "<File Id='4' LocalDirectoryId='1' ServerSource='Full2.cab' RequiresFullInstall='true' />");
@@ -123,6 +124,25 @@ namespace UpdateClientService.Tests
             Assert.Contains("<h1>UCST_HIST history</h1>", html);
             Assert.Contains("<h2>Version: 1.2.0.0 - Date: ", html);
             Assert.Contains("<h3>Feature Enhancements</h3><ul><li>Faster start</li></ul><h3>Bug Fixes</h3><ul><li>No crash</li></ul>", html);
+
+            Serve("UCST_NOHIST", "");
+            File.WriteAllText(Path.Combine(Data, "server", "UCST_NOHIST", "Application.xml"), "<Application><DirectoryStructure /><Files /></Application>");
+            page = LogFolder("UCST_NOHIST") + @"\VersionHistory.htm";
+            Assert.Equal(new[] { "Command=ShowVersionHistory:Data=(Client=UCST_NOHIST||FilePath=" + page + ")" },
+                Send("Command=GetVersionHistory:Data=(Client=UCST_NOHIST||BuddyAppPort={buddy})", 1));
+            Assert.Equal("<html><body><h1>No version history exists</h1></body></html>", File.ReadAllText(page));
+
+            string config = Path.Combine(ServiceDir, "AU_Config.xml"), served = File.ReadAllText(config);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            File.WriteAllText(config, Regex.Replace(served, @"localhost:\d+", "localhost:" + ((IPEndPoint)free.LocalEndpoint).Port));
+            free.Stop(); //Nothing listens there now: the server can't be reached.
+            try
+            {
+                Assert.Equal(new[] { "Command=ShowVersionHistory:Data=(Client=UCST_HIST||FilePath=ERROR: ServiceUnavailable - Service Unavailable)" },
+                    Send("Command=GetVersionHistory:Data=(Client=UCST_HIST||BuddyAppPort={buddy})", 1));
+            }
+            finally { File.WriteAllText(config, served); }
         }
 
         [Fact]
@@ -138,6 +158,10 @@ namespace UpdateClientService.Tests
             Assert.Contains(package, File.ReadAllText(Path.Combine(Data, "server", "UCST_MSI", "installLog.txt")));
             Assert.Equal(Note("UCST_MSI", "Install Failed. Error code 1"),
                 Send("Command=InstallMsi:Data=(Client=UCST_MSI||msiPath=" + empty + "||BuddyAppPort={buddy})", 2).Last());
+            string quoted = Path.Combine(Data, "server", "UCST_MSI", "Setup \"2\".msi");
+            File.WriteAllText(quoted, "package");
+            Assert.Equal(new[] { Note("UCST_MSI", "Installing..."), Note("UCST_MSI", "Install Complete!") },
+                Send("Command=InstallMsi:Data=(Client=UCST_MSI||msiPath=" + quoted + "||BuddyAppPort={buddy})", 2));
             Assert.Equal(new[] { Note("UCST_MSI", "Installer file /UCST/none.msi not found.") },
                 Send("Command=InstallMsi:Data=(Client=UCST_MSI||msiPath=/UCST/none.msi||BuddyAppPort={buddy})", 1));
         }
@@ -163,6 +187,11 @@ namespace UpdateClientService.Tests
                 Send("Command=DownloadAndInstallMsi:Data=(Client=UCST_DL||RootRegKey=UCST_DL||BuddyAppPort={buddy})", 4));
             Assert.Equal("Setup.msi of UCST_DL", File.ReadAllText(Path.Combine(Client("UCST_DL"), "Setup.msi")));
             Assert.True(File.Exists(Path.Combine(Client("UCST_DL"), "installLog.txt")));
+
+            Serve("UCST_DLBIG", "");
+            File.WriteAllBytes(Path.Combine(Data, "server", "UCST_DLBIG", "Setup.msi"), new byte[100000]); //Served in chunks, with no length.
+            Assert.Equal(new[] { Note("UCST_DLBIG", "Downloading Complete!"), Note("UCST_DLBIG", "Installing..."), Note("UCST_DLBIG", "Install Complete!") },
+                Send("Command=DownloadAndInstallMsi:Data=(Client=UCST_DLBIG||BuddyAppPort={buddy})", 3));
         }
 
         [Fact]

@@ -148,6 +148,8 @@ namespace Common
                     if (!Directory.Exists(logFolder))
                         Directory.CreateDirectory(logFolder);
                     StreamWriter logWriter = File.AppendText(logFolder + "\\" + clientTag + "_updatelog.txt");
+                    try
+                    {
                     foreach (ClsFile sf in files)
                     {
                         string urlParameters = clientTag + "/" + sf.Id.ToString();
@@ -215,6 +217,13 @@ namespace Common
                             if (sf.IsKeyVersionFile)
                                 updateToVersion = sf.VersionAvailable;
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        //A download that fails or a reply that can't be read fails the update, as a file that can't be written does.
+                        errorMessage = ex.GetBaseException().Message;
+                        updateStatus = UpdateStatus.failed;
                     }
                     logWriter.Dispose();
                 }
@@ -294,7 +303,7 @@ namespace Common
                 //RootRegKey
                 if (RootRegKey.Contains(@"Artisan\R200"))
                     RootRegKey = "CS Design";
-                RegistryKey basekey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                RegistryKey basekey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 RegistryKey key = basekey.CreateSubKey(@"Software\" + RootRegKey);
                 RegistryUtilities.SetRegistryValue(key, "LastCheckedForUpdate", DateTime.Now.ToString("dd MMM yyyy HH:mm:ss"));
 
@@ -332,7 +341,9 @@ namespace Common
             HttpClient client = CreateClient(out error);
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             string urlParameters = "VersionHistory/" + clientTag;
-            HttpResponseMessage response = client.GetAsync(urlParameters).Result;
+            HttpResponseMessage response;
+            try { response = client.GetAsync(urlParameters).Result; }
+            catch (AggregateException) { response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable); } //The server can't be reached: answered as an error below.
 
             if (response.IsSuccessStatusCode)
             {
@@ -413,7 +424,7 @@ namespace Common
                     strContent = "<html><body><h1>No version history exists</h1></body></html>";
                 }
 
-                ResultPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + configNode.Attributes["PathFromCommonApplicationData"].Value;
+                ResultPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + (configNode != null ? configNode.Attributes["PathFromCommonApplicationData"].Value : @"\" + clientTag);
                 if (!Directory.Exists(ResultPath))
                     Directory.CreateDirectory(ResultPath);
                 ResultPath += @"\VersionHistory.htm";
@@ -476,7 +487,7 @@ namespace Common
             string logpath = Path.GetDirectoryName(msiPath);
             string logFile = logpath + "\\installLog.txt";
             process.StartInfo.FileName = "msiexec";
-            process.StartInfo.Arguments = "/i " + c + msiPath + c + " /passive IACCEPTMSSQLCMDLNUTILSLICENSETERMS=YES /L*V " + c + logFile + c + " /norestart";
+            process.StartInfo.Arguments = "/i " + c + msiPath.Replace("\"", "\\\"") + c + " /passive IACCEPTMSSQLCMDLNUTILSLICENSETERMS=YES /L*V " + c + logFile.Replace("\"", "\\\"") + c + " /norestart";
             process.Start();
 
             if (WaitForExit)
@@ -499,6 +510,7 @@ namespace Common
                 strCommand = string.Format("Command={0}:Data=(Client={1}||Note={2})", "ShowMessagePopup", clientTag, callbackmessage);
                 SendCommand(strCommand, BuddyEndPoint);
             }
+            process.Dispose();
         }
 
         public static void DeleteRegKey(string stringData)
@@ -591,6 +603,7 @@ namespace Common
                                             await fileStream.WriteAsync(buffer, 0, read);
 
                                             totalRead += read;
+                                            if (maximum == 0) continue; //The server gave no length (a chunked reply): there is no percentage to show.
                                             int percent = Convert.ToInt32((totalRead / maximum) * 100);
                                             string strCommand1 = string.Format("Command={0}:Data=(Client={1}||Note={2})", "ShowMessagePopup", clientTag, "Downloading (" + percent.ToString() + "%)...");
                                             SendCommand(strCommand1, BuddyEndPoint);
@@ -657,7 +670,9 @@ namespace Common
             HttpClient client = CreateClient(out error);
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             string urlParameters = fileType + "/" + clientTag;
-            HttpResponseMessage response = client.GetAsync(urlParameters).Result;
+            HttpResponseMessage response;
+            try { response = client.GetAsync(urlParameters).Result; }
+            catch (AggregateException) { return null; } //The server can't be reached.
             if (response.IsSuccessStatusCode)
             {
                 // Get the string    
@@ -812,8 +827,8 @@ namespace Common
                         {
                             if (ResultList[i].RequiresFullInstall)
                             {
-                                ResultList.RemoveAt(i);
-                                break;
+                                ResultList.RemoveAt(i--);
+                                if (--fullCount == 1) break;
                             }
                         }
                     }
@@ -823,7 +838,7 @@ namespace Common
             {
 
             }
-            client.Dispose();
+            client?.Dispose();
             return ResultList;
         }
 
@@ -853,7 +868,7 @@ namespace Common
                 data = data.Substring(data.IndexOf(":") + 1);
             }
             if (data == "Data=null")
-                return null;
+                return new string[0];
             data = data.Substring(6);
             data = data.Substring(0, data.Length - 1);
             return data.Split(sep, StringSplitOptions.None);

@@ -161,6 +161,7 @@ namespace WelvaVik.Controls
                     // CreateSubKey opens the key or creates it if absent.
                     RegistryKey vc = rootUser.CreateSubKey(@"Software\QuabeDex\QuabeDexRV");
                     Common.RegistryUtilities.SetRegistryValue(vc, "RunUpdate", true);
+                    vc.Dispose();
                 }
                 else
                 {
@@ -168,7 +169,9 @@ namespace WelvaVik.Controls
                         // client name plus "_CustomTools".
                         RegistryKey bradeno = rootUser.OpenSubKey(@"Software\" + App.clientName + "_CustomTools", true);
                     Common.RegistryUtilities.SetRegistryValue(bradeno, "RunUpdate", true);
+                    bradeno.Dispose();
                 }
+                rootUser.Dispose();
                 // Closing the balloon confirms the choice. The Update now branch leaves it open.
                 TaskbarIcon tskbar = TaskbarIcon.GetParentTaskbarIcon(this);
                 tskbar.CloseBalloon();

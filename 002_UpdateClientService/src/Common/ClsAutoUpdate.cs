@@ -162,6 +162,8 @@ namespace Common
                     if (!Directory.Exists(LogPath)) Directory.CreateDirectory(LogPath);
                     StreamWriter logFile = File.AppendText(LogPath + @"\" + clientTag + "_updatelog.txt");
 
+                    try
+                    {
                     foreach (ClsFile theFile in filesForUpdate)
                     {
                         relativeURL = clientTag + "/" + theFile.Id.ToString();
@@ -254,6 +256,13 @@ namespace Common
 
                         }
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        //A download that fails or a reply that can't be read fails the update, as a file that can't be written does.
+                        message = ex.GetBaseException().Message;
+                        UpdateStatus = UpdateStatus.failed;
+                    }
 
                     logFile.Dispose();
                     
@@ -338,7 +347,7 @@ namespace Common
                 //Older Artisan add-ins passed a root key containing Artisan\R200; record their update check under CS Design instead.
                 if (RootRegKey.Contains(@"Artisan\R200")) RootRegKey = "CS Design";
 
-                RegistryKey GlobalHklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                RegistryKey GlobalHklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 RegistryKey SoftwareHklm = GlobalHklm.CreateSubKey(@"Software\" + RootRegKey);
                 RegistryUtilities.SetRegistryValue(SoftwareHklm, "LastCheckedForUpdate", DateTime.Now.ToString("dd MMM yyyy HH:mm:ss"));
             }
@@ -372,7 +381,9 @@ namespace Common
 
             theClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             string relativeURL = "VersionHistory/" + clientTag;
-            var response = theClient.GetAsync(relativeURL).Result;
+            HttpResponseMessage response;
+            try { response = theClient.GetAsync(relativeURL).Result; }
+            catch (AggregateException) { response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable); } //The server can't be reached: answered as an error below.
             if (response.IsSuccessStatusCode)
             {
                 string jsonString = response.Content.ReadAsStringAsync().Result;
@@ -464,7 +475,7 @@ namespace Common
                     strHtml = "<html><body><h1>No version history exists</h1></body></html>";
                 }
 
-                FinalPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + FileStreamNode.Attributes["PathFromCommonApplicationData"].Value;
+                FinalPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + (FileStreamNode != null ? FileStreamNode.Attributes["PathFromCommonApplicationData"].Value : @"\" + clientTag);
                 if (!Directory.Exists(FinalPath)) Directory.CreateDirectory(FinalPath);
 
                 FinalPath += @"\VersionHistory.htm";
@@ -528,7 +539,7 @@ namespace Common
             string LogFileDirectory = Path.GetDirectoryName(msiPath);
             string LogFilePath = LogFileDirectory + @"\installLog.txt";
             update.StartInfo.FileName = "msiexec";
-            update.StartInfo.Arguments = "/i " + Symbol + msiPath + Symbol + " /passive IACCEPTMSSQLCMDLNUTILSLICENSETERMS=YES /L*V " + Symbol + LogFilePath + Symbol + " /norestart";
+            update.StartInfo.Arguments = "/i " + Symbol + msiPath.Replace("\"", "\\\"") + Symbol + " /passive IACCEPTMSSQLCMDLNUTILSLICENSETERMS=YES /L*V " + Symbol + LogFilePath.Replace("\"", "\\\"") + Symbol + " /norestart";
             update.Start();
             if (WaitForExit)
             {
@@ -550,6 +561,7 @@ namespace Common
                 strCommand = string.Format("Command={0}:Data=(Client={1}||Note={2})", "ShowMessagePopup", clientTag, message);
                 SendCommand(strCommand, BuddyEndPoint);
             }
+            update.Dispose();
         }
 
         public static void DeleteRegKey(string stringData)
@@ -637,6 +649,7 @@ namespace Common
                                         await fileStream.WriteAsync(buffer, 0, read);
 
                                         totalRead += read;
+                                        if (maximum == 0) continue; //The server gave no length (a chunked reply): there is no percentage to show.
                                         int iPercentage = Convert.ToInt32((totalRead / maximum) * 100);
 
                                         string progressCommand = string.Format("Command={0}:Data=(Client={1}||Note={2})", "ShowMessagePopup", clientTag, "Downloading (" + iPercentage.ToString() + "%)...");
@@ -865,7 +878,7 @@ namespace Common
 
 
                     updatableFiles = listOfFilesOnServer.Where(f => f.NeedsUpdating).OrderBy(f => f.RequiresFullInstall).ToList();
-                    //If more than one file requires the full install flag then drop the first of them.
+                    //If more than one file requires the full install flag then keep only the last of them.
                     int FullInstallCount = updatableFiles.Where(f => f.RequiresFullInstall).Count();
                     if (FullInstallCount > 1)
                     {
@@ -873,8 +886,8 @@ namespace Common
                         {
                             if (updatableFiles[i].RequiresFullInstall)
                             {
-                                updatableFiles.RemoveAt(i);
-                                break;
+                                updatableFiles.RemoveAt(i--);
+                                if (--FullInstallCount == 1) break;
                             }
                         }
                     }
@@ -884,7 +897,7 @@ namespace Common
             {
             }
 
-            theClient.Dispose();
+            theClient?.Dispose();
             return updatableFiles;
         }
 
@@ -922,7 +935,7 @@ namespace Common
             }
 
             if (data == "Data=null")
-                return null;
+                return new string[0];
 
             //Remove the "Data=(" Bit
             data = data.Substring(6);

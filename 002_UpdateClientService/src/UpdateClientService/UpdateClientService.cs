@@ -26,6 +26,7 @@ namespace UpdateClientService
 
             Microsoft.Win32.RegistryKey rKey = Common.RegistryUtilities.GetKeyLocalMachine32("SOFTWARE\\MELDAREX\\Auto Update Service", false);
            string ServiceUpdaterPort = Common.RegistryUtilities.RegistryReadString(rKey, "ServiceUpdaterPort");
+            rKey?.Dispose();
 
             //Broadcast that we Installed Successfully -----------
             string command = string.Format("Command={0}:Data=(Client=MELDAREX_AutoUpdate||StartProcess={1})", "InstallComplete", Program.assemblyDir);

@@ -13,6 +13,7 @@ namespace UpdateClientService
     class clsServiceWorker
     {
         public UdpClient clientListener = null;
+        TcpListener server = null;
         bool listening = true;
         int servicePort = 0;
         Timer eventTimer1, eventTimer2;
@@ -77,8 +78,6 @@ namespace UpdateClientService
             if (servicePort == 0) return;
 
 
-            TcpListener server = null;
-
             server = new TcpListener(IPAddress.Loopback, servicePort);
             server.Start();
 
@@ -110,6 +109,8 @@ namespace UpdateClientService
 
             if (clientListener != null)
                 clientListener.Close();
+            if (server != null)
+                server.Stop();
 
             ClsAutoUpdate.udpSender.Close();
 
