@@ -31,10 +31,7 @@ namespace UpdateClientService.Tests
         public ServiceFixture()
         {
             if (Directory.Exists(Data)) Directory.Delete(Data, true);
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int httpPort = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int httpPort = FreePort();
             server = new UpdateServer.UpdateServer(httpPort, Path.Combine(Data, "server"));
             server.Start();
             File.WriteAllText(Path.Combine(ServiceDir, "AU_Config.xml"),
@@ -57,6 +54,18 @@ namespace UpdateClientService.Tests
                 ServicePort = ClsCommonAutoUpdate.GetPortFromRegistry(ClsCommonAutoUpdate.PortType.Service);
                 TcpAnswered = ServicePort > 0 && Connects(ServicePort);
             }
+        }
+
+        /// <summary>
+        /// A loopback TCP port that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         public static bool Connects(int port)

@@ -133,10 +133,7 @@ namespace UpdateClientService.Tests
             Assert.Equal("<html><body><h1>No version history exists</h1></body></html>", File.ReadAllText(page));
 
             string config = Path.Combine(ServiceDir, "AU_Config.xml"), served = File.ReadAllText(config);
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            File.WriteAllText(config, Regex.Replace(served, @"localhost:\d+", "localhost:" + ((IPEndPoint)free.LocalEndpoint).Port));
-            free.Stop(); //Nothing listens there now: the server can't be reached.
+            File.WriteAllText(config, Regex.Replace(served, @"localhost:\d+", "localhost:" + FreePort())); //Nothing listens there: the server can't be reached.
             try
             {
                 Assert.Equal(new[] { "Command=ShowVersionHistory:Data=(Client=UCST_HIST||FilePath=ERROR: ServiceUnavailable - Service Unavailable)" },
