@@ -43,6 +43,7 @@ namespace WelvaVik
             ProxyUsername = RegistryUtilities.RegistryReadString(proxyReg, "ProxyUsername");
             try { ProxyPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(RegistryUtilities.RegistryReadString(proxyReg, "ProxyPassword")), null, DataProtectionScope.CurrentUser)); }
             catch (Exception) { } //None saved, or saved by another Windows user: left empty.
+            proxyReg?.Dispose();
 
             ContextMenu menu = new ContextMenu();
             menu.Items.Add(NewMenuItem("Installers", () =>

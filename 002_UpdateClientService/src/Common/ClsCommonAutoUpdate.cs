@@ -38,7 +38,8 @@ namespace Common
                 }
 
                 RegistryKey GlobalHklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                RegistryUtilities.SetRegistryValue(GlobalHklm.CreateSubKey(PortRegKey), type + "Port", port);
+                using (RegistryKey portKey = GlobalHklm.CreateSubKey(PortRegKey))
+                    RegistryUtilities.SetRegistryValue(portKey, type + "Port", port);
                 return port;
             }
             return 0;
@@ -49,9 +50,11 @@ namespace Common
         /// </summary>
         public static int GetPortFromRegistry(PortType type)
         {
-            RegistryKey rKey = RegistryUtilities.GetKeyLocalMachine32(PortRegKey, false);
-            int.TryParse(RegistryUtilities.RegistryReadString(rKey, type + "Port"), out int port);
-            return port;
+            using (RegistryKey rKey = RegistryUtilities.GetKeyLocalMachine32(PortRegKey, false))
+            {
+                int.TryParse(RegistryUtilities.RegistryReadString(rKey, type + "Port"), out int port);
+                return port;
+            }
         }
     }
 }
