@@ -220,7 +220,7 @@ namespace Common
 
                                             nvc["field1"] = theFile.VersionAvailable;
 
-                                            byte[] responsebytes = client.UploadValues(url, "POST", nvc);
+                                            client.UploadValues(url, "POST", nvc);
                                             client.Dispose();
                                         }
                                     }

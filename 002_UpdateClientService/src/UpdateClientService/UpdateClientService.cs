@@ -21,8 +21,6 @@ namespace UpdateClientService
 
             serviceWorker = new clsServiceWorker();
 
-            int BuddyAppPort = 0;
-
 
             Microsoft.Win32.RegistryKey rKey = Common.RegistryUtilities.GetKeyLocalMachine32("SOFTWARE\\MELDAREX\\Auto Update Service", false);
            string ServiceUpdaterPort = Common.RegistryUtilities.RegistryReadString(rKey, "ServiceUpdaterPort");

@@ -16,7 +16,7 @@ namespace UpdateClientService
         TcpListener server = null;
         bool listening = true;
         int servicePort = 0;
-        Timer eventTimer1, eventTimer2;
+        Timer udpStartTimer, tcpStartTimer;
         public enum UpdateStatus
         {
             success,
@@ -26,8 +26,8 @@ namespace UpdateClientService
         };
         public clsServiceWorker()
         {
-            eventTimer1 = new Timer(new TimerCallback(StartUDPListener), null, 5000, -1);
-            eventTimer2 = new Timer(new TimerCallback(StartTCPListener), null, 10 * 1000, -1);
+            udpStartTimer = new Timer(new TimerCallback(StartUDPListener), null, 5000, Timeout.Infinite);
+            tcpStartTimer = new Timer(new TimerCallback(StartTCPListener), null, 10 * 1000, Timeout.Infinite);
 
         }
 
