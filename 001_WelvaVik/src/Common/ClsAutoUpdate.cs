@@ -99,7 +99,7 @@ namespace Common
             bool DelayUpdate = false;
             foreach (string s in KeyValuePairs)
             {
-                string[] pairs = s.Split("=".ToCharArray());//;
+                string[] pairs = s.Split("=".ToCharArray());
                 switch (pairs[0])
                 {
                     case "DelayUpdate":
@@ -257,7 +257,7 @@ namespace Common
             bool showUpdateBalloon = false;
             foreach (string s in KeyValuePairs)
             {
-                string[] pairs = s.Split("=".ToCharArray());//;
+                string[] pairs = s.Split("=".ToCharArray());
                 switch (pairs[0])
                 {
                     case "ShowBalloon":
@@ -321,7 +321,7 @@ namespace Common
             string RootRegKey = "";
             foreach (string s in KeyValuePairs)
             {
-                string[] pairs = s.Split("=".ToCharArray());//;
+                string[] pairs = s.Split("=".ToCharArray());
                 switch (pairs[0])
                 {
                     case "Client":
@@ -451,7 +451,7 @@ namespace Common
             string msiPath = "";
             foreach (string s in KeyValuePairs)
             {
-                string[] pairs = s.Split("=".ToCharArray());//;
+                string[] pairs = s.Split("=".ToCharArray());
                 switch (pairs[0])
                 {
                     case "Client":
@@ -482,7 +482,7 @@ namespace Common
                 SendCommand(strCommand, BuddyEndPoint);
                 return;
             }
-            char c = (char)34;
+            char c = '"';
             System.Diagnostics.Process process = new System.Diagnostics.Process();
             string logpath = Path.GetDirectoryName(msiPath);
             string logFile = logpath + "\\installLog.txt";
@@ -522,7 +522,7 @@ namespace Common
             string Key = "";
             foreach (string s in KeyValuePairs)
             {
-                string[] pairs = s.Split("=".ToCharArray());//;
+                string[] pairs = s.Split("=".ToCharArray());
                 switch (pairs[0])
                 {
                     case "Reg":
@@ -556,7 +556,7 @@ namespace Common
             //Extract the data
             foreach (string s in KeyValuePairs)
             {
-                string[] pairs = s.Split("=".ToCharArray());//;
+                string[] pairs = s.Split("=".ToCharArray());
                 switch (pairs[0])
                 {
                     case "Client":
@@ -576,7 +576,7 @@ namespace Common
             {
                 try
                 {
-                    string urlParameters = clientTag + "/" + 0.ToString();
+                    string urlParameters = clientTag + "/0";
                     using (HttpResponseMessage response = client.GetAsync(urlParameters, HttpCompletionOption.ResponseHeadersRead).Result)
                     {
                         if (response.IsSuccessStatusCode)
@@ -790,9 +790,9 @@ namespace Common
                             string version = null;
                             if (node.Attributes["Version"] != null)
                                 version = node.Attributes["Version"].Value;
-                            DateTime? lastWriteTimetDoc = null;
+                            DateTime? lastWriteTimeAvailable = null;
                             if (node.Attributes["LastModifiedDate"] != null)
-                                lastWriteTimetDoc = Convert.ToDateTime(node.Attributes["LastModifiedDate"].Value).ToUniversalTime();
+                                lastWriteTimeAvailable = Convert.ToDateTime(node.Attributes["LastModifiedDate"].Value).ToUniversalTime();
                             bool isKey = false;
                             if (node.Attributes["IsKeyVersionFile"] != null)
                                 isKey = Convert.ToBoolean(node.Attributes["IsKeyVersionFile"].Value);
@@ -810,7 +810,7 @@ namespace Common
                                 ,
                                 VersionAvailable = version
                                 ,
-                                LastWriteTimeAvailable = lastWriteTimetDoc
+                                LastWriteTimeAvailable = lastWriteTimeAvailable
                                 ,
                                 RequiresFullInstall = fullInstall
                                 ,
