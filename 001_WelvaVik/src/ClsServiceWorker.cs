@@ -79,7 +79,7 @@ namespace WelvaVik
         private void ProcessNewUDPconnection(IPEndPoint remoteEP, byte[] bytes)
         {
             string stringData = Encoding.ASCII.GetString(bytes, 0, bytes.Length);
-            CommandTypes ct = CommandTypes.None; ;
+            CommandTypes ct = CommandTypes.None;
 
             //Get Command portion
             try
@@ -511,7 +511,7 @@ namespace WelvaVik
                 SenderSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 SenderSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 int port = ClsCommonAutoUpdate.GetPortFromRegistry(ClsCommonAutoUpdate.PortType.LicenseApp);
-                string buffer = string.Format("Command={0}:Data=(Success={1}", "CADInstallComplete", success.ToString() + ")");
+                string buffer = string.Format("Command={0}:Data=(Success={1})", "CADInstallComplete", success);
                 byte[] sendBuffer = Encoding.ASCII.GetBytes(buffer);
                 SenderSocket.SendTo(sendBuffer, new IPEndPoint(IPAddress.Loopback, port));
 

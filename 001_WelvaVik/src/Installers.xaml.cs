@@ -68,7 +68,7 @@ namespace WelvaVik
         public Installers()
         {
             InitializeComponent();
-            ClsInstallListener installListener = new ClsInstallListener(Dispatcher);
+            new ClsInstallListener(Dispatcher);
         }
 
         private void MySelf_Closed(object sender, EventArgs e)
@@ -258,28 +258,28 @@ namespace WelvaVik
 
         public void InstallMsi()
         {
-            int buddyApp = ClsCommonAutoUpdate.GetPortFromRegistry(ClsCommonAutoUpdate.PortType.BuddyApp);
-            if (buddyApp > 0 && CanConnectToService)
+            int buddyAppPort = ClsCommonAutoUpdate.GetPortFromRegistry(ClsCommonAutoUpdate.PortType.BuddyApp);
+            if (buddyAppPort > 0 && CanConnectToService)
             {
-                int autoUpdate = ClsCommonAutoUpdate.GetPortFromRegistry(ClsCommonAutoUpdate.PortType.Service);
+                int servicePort = ClsCommonAutoUpdate.GetPortFromRegistry(ClsCommonAutoUpdate.PortType.Service);
 
-                if (autoUpdate == 0)
-{
-                    autoUpdate = 30501;
-}
+                if (servicePort == 0)
+                {
+                    servicePort = 30501;
+                }
 
                 if (ActiveApp.TagName == "MELDAREX_AutoUpdate")
                     App.InstallMsi(ActiveApp.TagName, ActiveApp.DownloadPath);
                 else
                 {
-                    string command = $"Command={"InstallMsi"}:Data=(Client={ActiveApp.TagName}||msiPath={ActiveApp.DownloadPath}||BuddyAppPort={buddyApp.ToString()})";
-                    ClsAutoUpdate.SendCommand(command, new IPEndPoint(IPAddress.Loopback, autoUpdate));
+                    string command = $"Command=InstallMsi:Data=(Client={ActiveApp.TagName}||msiPath={ActiveApp.DownloadPath}||BuddyAppPort={buddyAppPort})";
+                    ClsAutoUpdate.SendCommand(command, new IPEndPoint(IPAddress.Loopback, servicePort));
                 }
             }
             else
             {
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
-                char q = '\x22';
+                char q = '"';
                 string output = System.IO.Path.GetDirectoryName(ActiveApp.DownloadPath) + @"\installLog.txt";
                 process.StartInfo.FileName = @"msiexec";
                 process.StartInfo.Arguments = "/i " + q + ActiveApp.DownloadPath + q + " /passive IACCEPTMSSQLCMDLNUTILSLICENSETERMS=YES /L*V " + q + output + q + " /norestart";

@@ -154,7 +154,7 @@ namespace WelvaVik.Controls
             else if (RB_OnClose.IsChecked == true)
             {
                 // Current-user hive, so the flag applies only to this Windows user.
-                RegistryKey rootUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Default);
+                RegistryKey rootUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
 
                 if (App.clientName == "MELNELIA")
                 {
@@ -167,9 +167,9 @@ namespace WelvaVik.Controls
                 {
                         // Opened with write access so RunUpdate can be set. The key name is the
                         // client name plus "_CustomTools".
-                        RegistryKey bradeno = rootUser.OpenSubKey(@"Software\" + App.clientName + "_CustomTools", true);
-                    Common.RegistryUtilities.SetRegistryValue(bradeno, "RunUpdate", true);
-                    bradeno.Dispose();
+                        RegistryKey customToolsKey = rootUser.OpenSubKey(@"Software\" + App.clientName + "_CustomTools", true);
+                    Common.RegistryUtilities.SetRegistryValue(customToolsKey, "RunUpdate", true);
+                    customToolsKey.Dispose();
                 }
                 rootUser.Dispose();
                 // Closing the balloon confirms the choice. The Update now branch leaves it open.
