@@ -83,7 +83,7 @@ namespace UpdateClientService.Tests
         /// </summary>
         public static void Serve(string tag, string files)
         {
-            string folder = Path.Combine(Data, "server", tag);
+            string folder = Served(tag);
             Directory.CreateDirectory(folder);
             if (Directory.Exists(LogFolder(tag))) Directory.Delete(LogFolder(tag), true);
             File.Copy(typeof(UpdateServer.UpdateServer).Assembly.Location, Path.Combine(folder, "Addin.dll"), true);
@@ -97,6 +97,8 @@ namespace UpdateClientService.Tests
                 "<Version Version='1.2.0.0' Date='2026-03-04'><Features><Feature>Faster start</Feature></Features><Bugs><Bug>No crash</Bug></Bugs></Version>" +
                 "</VersionControl></Application>");
         }
+
+        public static string Served(string tag) => Path.Combine(Data, "server", tag);
 
         public static string Client(string tag) => Path.Combine(Data, "client", tag);
 

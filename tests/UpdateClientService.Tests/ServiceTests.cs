@@ -70,7 +70,7 @@ namespace UpdateClientService.Tests
         public void ExecuteUpdates_writes_the_files_with_the_servers_dates_logs_them_and_then_finds_none()
         {
             Serve("UCST_EXEC", Addin + Support);
-            string served = Path.Combine(Data, "server", "UCST_EXEC");
+            string served = Served("UCST_EXEC");
             string written = Path.Combine(Client("UCST_EXEC"), "Support.cfg");
             string command = "Command=ExecuteUpdates:Data=(Client=UCST_EXEC||RootRegKey=UCST_EXEC||BuddyAppPort={buddy})";
 
@@ -126,7 +126,7 @@ namespace UpdateClientService.Tests
             Assert.Contains("<h3>Feature Enhancements</h3><ul><li>Faster start</li></ul><h3>Bug Fixes</h3><ul><li>No crash</li></ul>", html);
 
             Serve("UCST_NOHIST", "");
-            File.WriteAllText(Path.Combine(Data, "server", "UCST_NOHIST", "Application.xml"), "<Application><DirectoryStructure /><Files /></Application>");
+            File.WriteAllText(Path.Combine(Served("UCST_NOHIST"), "Application.xml"), "<Application><DirectoryStructure /><Files /></Application>");
             page = LogFolder("UCST_NOHIST") + @"\VersionHistory.htm";
             Assert.Equal(new[] { "Command=ShowVersionHistory:Data=(Client=UCST_NOHIST||FilePath=" + page + ")" },
                 Send("Command=GetVersionHistory:Data=(Client=UCST_NOHIST||BuddyAppPort={buddy})", 1));
@@ -146,16 +146,16 @@ namespace UpdateClientService.Tests
         public void InstallMsi_runs_msiexec_and_reports_the_outcome()
         {
             Serve("UCST_MSI", "");
-            string package = Path.Combine(Data, "server", "UCST_MSI", "Setup.msi");
-            string empty = Path.Combine(Data, "server", "UCST_MSI", "Empty.msi");
+            string package = Path.Combine(Served("UCST_MSI"), "Setup.msi");
+            string empty = Path.Combine(Served("UCST_MSI"), "Empty.msi");
             File.WriteAllText(empty, "");
 
             Assert.Equal(new[] { Note("UCST_MSI", "Installing..."), Note("UCST_MSI", "Install Complete!") },
                 Send("Command=InstallMsi:Data=(Client=UCST_MSI||msiPath=" + package + "||BuddyAppPort={buddy})", 2));
-            Assert.Contains(package, File.ReadAllText(Path.Combine(Data, "server", "UCST_MSI", "installLog.txt")));
+            Assert.Contains(package, File.ReadAllText(Path.Combine(Served("UCST_MSI"), "installLog.txt")));
             Assert.Equal(Note("UCST_MSI", "Install Failed. Error code 1"),
                 Send("Command=InstallMsi:Data=(Client=UCST_MSI||msiPath=" + empty + "||BuddyAppPort={buddy})", 2).Last());
-            string quoted = Path.Combine(Data, "server", "UCST_MSI", "Setup \"2\".msi");
+            string quoted = Path.Combine(Served("UCST_MSI"), "Setup \"2\".msi");
             File.WriteAllText(quoted, "package");
             Assert.Equal(new[] { Note("UCST_MSI", "Installing..."), Note("UCST_MSI", "Install Complete!") },
                 Send("Command=InstallMsi:Data=(Client=UCST_MSI||msiPath=" + quoted + "||BuddyAppPort={buddy})", 2));
@@ -167,9 +167,9 @@ namespace UpdateClientService.Tests
         public void InstallUpdateService_runs_msiexec_without_waiting_and_records_the_updater_port()
         {
             Serve("UCST_SVC", "");
-            string log = Path.Combine(Data, "server", "UCST_SVC", "installLog.txt");
+            string log = Path.Combine(Served("UCST_SVC"), "installLog.txt");
 
-            Assert.Empty(Send("Command=InstallUpdateService:Data=(Client=MELDAREX_AutoUpdate||msiPath=" + Path.Combine(Data, "server", "UCST_SVC", "Setup.msi") +
+            Assert.Empty(Send("Command=InstallUpdateService:Data=(Client=MELDAREX_AutoUpdate||msiPath=" + Path.Combine(Served("UCST_SVC"), "Setup.msi") +
                               "||ServiceUpdatePort=40123||BuddyAppPort={buddy})", 1, 2000));
             Assert.True(Within(5000, () => File.Exists(log)), "msiexec did not run");
             Assert.Equal("40123", RegistryUtilities.RegistryReadString(RegistryUtilities.GetKeyLocalMachine32(PortKey, false), "ServiceUpdaterPort"));
@@ -186,7 +186,7 @@ namespace UpdateClientService.Tests
             Assert.True(File.Exists(Path.Combine(Client("UCST_DL"), "installLog.txt")));
 
             Serve("UCST_DLBIG", "");
-            File.WriteAllBytes(Path.Combine(Data, "server", "UCST_DLBIG", "Setup.msi"), new byte[100000]); //Served in chunks, with no length.
+            File.WriteAllBytes(Path.Combine(Served("UCST_DLBIG"), "Setup.msi"), new byte[100000]); //Served in chunks, with no length.
             Assert.Equal(new[] { Note("UCST_DLBIG", "Downloading Complete!"), Note("UCST_DLBIG", "Installing..."), Note("UCST_DLBIG", "Install Complete!") },
                 Send("Command=DownloadAndInstallMsi:Data=(Client=UCST_DLBIG||BuddyAppPort={buddy})", 3));
         }
